@@ -152,10 +152,10 @@ internal static class DeltaAxisProperties
 
             new("SpeedSlope", "Speed fit slope ((°/s) per Hz)", "double", GroupCalibration, Required: false,
                 c => Num(c.SpeedCalibration.Slope),
-                (c, v) => c with { Speed = new SpeedCalibration(ParseDouble(v), c.SpeedCalibration.Intercept) }),
+                (c, v) => c with { SpeedCalibration = new SpeedCalibration(ParseDouble(v), c.SpeedCalibration.Intercept) }),
             new("SpeedIntercept", "Speed fit intercept (°/s, negative = dead band)", "double", GroupCalibration, Required: false,
                 c => Num(c.SpeedCalibration.Intercept),
-                (c, v) => c with { Speed = new SpeedCalibration(c.SpeedCalibration.Slope, ParseDouble(v)) }),
+                (c, v) => c with { SpeedCalibration = new SpeedCalibration(c.SpeedCalibration.Slope, ParseDouble(v)) }),
             new("PulseSlope", "Micro-pulse slope (°/s once moving)", "double", GroupCalibration, Required: false,
                 c => Num(c.Pulse.Slope), (c, v) => c with { Pulse = c.Pulse with { Slope = ParseDouble(v) } }),
             new("PulseDeadTime", "Micro-pulse breakaway dead time (s)", "double", GroupCalibration, Required: false,
