@@ -12,5 +12,5 @@ public record PositionerStateStorePathProperty(string Value) : ConfigProperty<st
     /// <summary>
     /// Display name for the configuration property.
     /// </summary>
-    public static new string Name => "PositionerStateStorePath";
+    public static string Name => "PositionerStateStorePath";
 }
