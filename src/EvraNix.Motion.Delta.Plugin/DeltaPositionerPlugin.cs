@@ -141,7 +141,7 @@ public sealed class DeltaPositionerPlugin : IPlugin
                     + "tell the two apart.",
                     id, OwnerIdKey, DefaultOwnerId);
             }
-            return (ushort)DefaultOwnerId;
+            return DefaultOwnerId;
         }
 
         if (!ushort.TryParse(raw, out var owner) || owner == 0)
