@@ -89,7 +89,7 @@ public sealed class DeltaPositionerConnector : BackgroundService
         DeviceId id, DeltaPositioner positioner, CancellationToken ct)
     {
         // Removed from the automation platform: stop trying.
-        if (_devicesQuery?.GetById(id) == null && _devicesQuery != null)
+        if (_devicesQuery != null && _devicesQuery.GetById(id) == null)
         {
             Forget(id);
             return;
